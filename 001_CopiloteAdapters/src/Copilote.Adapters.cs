@@ -85,6 +85,61 @@ public sealed class SimConnectAdapter : ISimulatorAdapter, IDisposable
 		}
 	}
 	public string Id => "msfs";
+	private const uint FacilityDefinition = 3;
+
+	public AdapterSnapshot Poll(DateTimeOffset now)
+	{
+		try
+		{
+			if (handle == IntPtr.Zero && now >= retryAt)
+			{
+				Check(Native.Open(out handle, "Copilote", IntPtr.Zero, 0, IntPtr.Zero, 0));
+				openedAt = now;
+				foreach (var (name, unit) in Variables) Check(Native.AddDefinition(handle, 1, name, unit, 4 /*FLOAT64*/, 0, 0xFFFFFFFF /*unused*/));
+				foreach (var (name, unit) in RadioVariables) Check(Native.AddDefinition(handle, 2, name, unit, 4 /*FLOAT64*/, 0, 0xFFFFFFFF /*unused*/));
+				Check(Native.RequestData(handle, 1, 1, 0 /*user aircraft*/, 4 /*each second*/, 0, 0, 0, 0));
+				Check(Native.RequestData(handle, 2, 2, 0 /*user aircraft*/, 4 /*each second*/, 0, 0, 0, 0));
+				foreach (var field in SimConnectFacilities.Definition) Check(Native.AddFacilityDefinition(handle, FacilityDefinition, field));
+				facilitiesEnabled = true;
+			}
+			// Every waiting message is taken; a negative result means none is left.
+			while (handle != IntPtr.Zero && Native.GetNextDispatch(handle, out var data, out var size) >= 0)
+			{
+				var packet = new byte[size];
+				Marshal.Copy(data, packet, 0, packet.Length);
+				if (packet.Length < 12) continue;
+				switch (BinaryPrimitives.ReadUInt32LittleEndian(packet.AsSpan(8)))
+				{
+					case 2: simulator = Encoding.UTF8.GetString(packet.AsSpan(12)).Split('\0')[0]; status = "Connecté au simulateur"; break;
+					case 3: Close(); status = "Simulateur fermé — nouvel essai dans 5 s"; retryAt = now.AddSeconds(5); break;
+					case 1 when packet.Length >= 20 && facilityPackets.Contains(BinaryPrimitives.ReadUInt32LittleEndian(packet.AsSpan(16))):
+						facilitiesEnabled = false; facilitiesStatus = "Fréquences du simulateur refusées pour cette connexion"; break;
+					default:
+						state = SimConnectPacket.Decode(packet, now) ?? state;
+						radio = SimConnectRadioPacket.Decode(packet, now) ?? radio;
+						facilities.Receive(packet, now);
+						break;
+				}
+			}
+			if (handle != IntPtr.Zero && facilitiesEnabled)
+			{
+				if (now >= nextFacilityList) { FacilityCall(Native.RequestFacilitiesList(handle, 0 /*airports*/, 10)); nextFacilityList = now.AddMinutes(10); }
+				if (state is not null && now >= nextFacilityQuery)
+				{
+					foreach (var a in facilities.Schedule(state, now)) FacilityCall(Native.RequestFacilityData(handle, FacilityDefinition, a.Request, a.Ident, a.Region));
+					nextFacilityQuery = now.AddSeconds(5);
+				}
+				facilitiesStatus = $"{facilities.Stations(now).Length} fréquences connues du simulateur";
+			}
+		}
+		catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or ExternalException or InvalidOperationException or ArgumentException)
+		{
+			Close();
+			status = $"Simulateur injoignable ({ex.Message}) — nouvel essai dans 5 s";
+			retryAt = now.AddSeconds(5);
+		}
+		return new AdapterSnapshot(simulator, status, state is null ? null! : state with { Radio = radio! }) { Stations = facilities.Stations(now), FacilitiesStatus = facilitiesStatus };
+	}
 
 	/// <summary>
 	/// Reads the id of the packet just sent and records it; it must run straight after the facility

@@ -4,11 +4,6 @@ using global::System.Buffers.Binary;
 using global::System.Text;
 using Copilote.Core;
 
-/// <summary>
-/// Request is 0 in the stored airport list and gets a unique id only when a query is scheduled.
-/// </summary>
-public sealed record AirportRequest(uint Request, string Ident, string Region, double Latitude, double Longitude);
-
 /// Lit la liste des aéroports de MSFS, planifie les requêtes à la base de scènes et extrait les fréquences radio des aéroports proches.
 public sealed class SimConnectFacilities
 {

@@ -5,7 +5,7 @@ using System.Text;
 namespace Copilote.Core;
 public static class Navigation {
   public static (double DistanceNm, double CourseDegrees) To(AircraftState state, Waypoint point) {
-    var f1 = state.Latitude * Math.PI / 180, f2 = point.Latitude * Math.PI / 180;
+    double f1 = state.Latitude * Math.PI / 180, f2 = point.Latitude * Math.PI / 180;
     var dLat = f2 - f1; var dLon = (point.Longitude - state.Longitude) * Math.PI / 180;
     var a = Math.Pow(Math.Sin(dLat / 2), 2) + Math.Cos(f1) * Math.Cos(f2) * Math.Pow(Math.Sin(dLon / 2), 2);
     // 6880.13 is twice the earth radius in nautical miles, so Asin gives the half-angle and

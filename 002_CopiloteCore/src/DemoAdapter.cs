@@ -28,7 +28,7 @@ public sealed class DemoAdapter : ISimulatorAdapter
         // Rebuilt on every poll, so only the "radio" action changes the active frequency: untuned
         // gives 121.5 active, tuned gives 118.005, the demo tower's frequency. Radios read as
         // powered only while both battery and avionics are on.
-        current.Radio = new AircraftRadio(now, tuned ? 118.005 : 121.5, 121.705, 118.005, 121.5, 1, powered, powered);
+        current = current with { Radio = new AircraftRadio(now, tuned ? 118.005 : 121.5, 121.705, 118.005, 121.5, 1, powered, powered) };
 
         return new AdapterSnapshot(phase, explanation, current) { Stations = Stations, FacilitiesStatus = "Fréquences de démonstration fictives" };
     }
