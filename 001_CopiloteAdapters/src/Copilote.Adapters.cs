@@ -127,10 +127,11 @@ public sealed class SimConnectAdapter : ISimulatorAdapter, IDisposable
 				if (state is not null && now >= nextFacilityQuery)
 				{
 					foreach (var a in facilities.Schedule(state, now)) FacilityCall(Native.RequestFacilityData(handle, FacilityDefinition, a.Request, a.Ident, a.Region));
-					nextFacilityQuery = now.AddSeconds(5);
+					nextFacilityQuery = now.AddSeconds(2);
 				}
 				facilitiesStatus = $"{facilities.Stations(now).Length} fréquences connues du simulateur";
 			}
+			else if (handle == IntPtr.Zero) facilitiesStatus = "Fréquences indisponibles : simulateur non connecté";
 		}
 		catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or ExternalException or InvalidOperationException or ArgumentException)
 		{
