@@ -95,10 +95,12 @@ public sealed class SimConnectAdapter : ISimulatorAdapter, IDisposable
 			{
 				Check(Native.Open(out handle, "Copilote", IntPtr.Zero, 0, IntPtr.Zero, 0));
 				openedAt = now;
-				foreach (var (name, unit) in Variables) Check(Native.AddDefinition(handle, 1, name, unit, 4 /*FLOAT64*/, 0, 0xFFFFFFFF /*unused*/));
-				foreach (var (name, unit) in RadioVariables) Check(Native.AddDefinition(handle, 2, name, unit, 4 /*FLOAT64*/, 0, 0xFFFFFFFF /*unused*/));
-				Check(Native.RequestData(handle, 1, 1, 0 /*user aircraft*/, 4 /*each second*/, 0, 0, 0, 0));
-				Check(Native.RequestData(handle, 2, 2, 0 /*user aircraft*/, 4 /*each second*/, 0, 0, 0, 0));
+				// Aircraft on definition and request 1, radio on 2: the ids the packet decoders check.
+				foreach (var (definition, variables) in new[] { (1u, Variables), (2u, RadioVariables) })
+				{
+					foreach (var (name, unit) in variables) Check(Native.AddDefinition(handle, definition, name, unit, 4 /*FLOAT64*/, 0, 0xFFFFFFFF /*unused*/));
+					Check(Native.RequestData(handle, definition, definition, 0 /*user aircraft*/, 4 /*each second*/, 0, 0, 0, 0));
+				}
 				foreach (var field in SimConnectFacilities.Definition) Check(Native.AddFacilityDefinition(handle, FacilityDefinition, field));
 				facilitiesEnabled = true;
 			}

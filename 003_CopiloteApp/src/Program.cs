@@ -51,18 +51,19 @@ public static class Program
         if (r.Tuned is { } s) Console.WriteLine($"  Station réglée : {Station(s)}");
         foreach (var n in r.Nearby) Console.WriteLine($"  À proximité : {Station(n)}");
         Console.WriteLine($"Fréquences : {v.FacilitiesStatus}");
-        if (v.Visible && v.Panel == "checklist")
+        switch (v.Visible ? v.Panel : "")
         {
-            Console.WriteLine($"Checklist — {v.Phase} :");
-            foreach (var i in v.Checklist) Console.WriteLine($"  [{(i.Completed ? "x" : " ")}] {i.Label} « {i.Callout} »{(i.Satisfied ? " (satisfait)" : "")}");
-            if (v.OutstandingEarlier > 0) Console.WriteLine($"  Items non validés des phases précédentes : {v.OutstandingEarlier}");
-        }
-        if (v.Visible && v.Panel == "phrase") Console.WriteLine($"Phraséologie : {v.Phrase}");
-        if (v.Visible && v.Panel == "plan" && v.Plan is { } p)
-        {
-            Console.WriteLine($"Plan de vol {p.Callsign} : {p.Departure} → {p.Destination}");
-            for (var i = 0; i < p.Waypoints.Length; i++) Console.WriteLine($"  {(i == v.ActiveWaypoint ? ">" : " ")} {p.Waypoints[i].Name}");
-            if (v.DistanceNm is { } d) Console.WriteLine($"  Point actif {p.Waypoints[v.ActiveWaypoint].Name} : {d:0.0} NM, cap {v.BearingDegrees:000}°");
+            case "checklist":
+                Console.WriteLine($"Checklist — {v.Phase} :");
+                foreach (var i in v.Checklist) Console.WriteLine($"  [{(i.Completed ? "x" : " ")}] {i.Label} « {i.Callout} »{(i.Satisfied ? " (satisfait)" : "")}");
+                if (v.OutstandingEarlier > 0) Console.WriteLine($"  Items non validés des phases précédentes : {v.OutstandingEarlier}");
+                break;
+            case "phrase": Console.WriteLine($"Phraséologie : {v.Phrase}"); break;
+            case "plan" when v.Plan is { } p:
+                Console.WriteLine($"Plan de vol {p.Callsign} : {p.Departure} → {p.Destination}");
+                for (var i = 0; i < p.Waypoints.Length; i++) Console.WriteLine($"  {(i == v.ActiveWaypoint ? ">" : " ")} {p.Waypoints[i].Name}");
+                if (v.DistanceNm is { } d) Console.WriteLine($"  Point actif {p.Waypoints[v.ActiveWaypoint].Name} : {d:0.0} NM, cap {v.BearingDegrees:000}°");
+                break;
         }
         Console.WriteLine(v.Listening ? "Écoute active" : "Écoute en pause");
         Console.WriteLine($"> {v.Feedback}");
