@@ -131,7 +131,6 @@ public sealed class SimConnectAdapter : ISimulatorAdapter, IDisposable
 					foreach (var a in facilities.Schedule(state, now)) FacilityCall(Native.RequestFacilityData(handle, FacilityDefinition, a.Request, a.Ident, a.Region));
 					nextFacilityQuery = now.AddSeconds(2);
 				}
-				facilitiesStatus = $"{facilities.Stations(now).Length} fréquences connues du simulateur";
 			}
 			else if (handle == IntPtr.Zero) facilitiesStatus = "Fréquences indisponibles : simulateur non connecté";
 		}
@@ -141,7 +140,9 @@ public sealed class SimConnectAdapter : ISimulatorAdapter, IDisposable
 			status = $"Simulateur injoignable ({ex.Message}) — nouvel essai dans 5 s";
 			retryAt = now.AddSeconds(5);
 		}
-		return new AdapterSnapshot(simulator, status, state is null ? null! : state with { Radio = radio! }) { Stations = facilities.Stations(now), FacilitiesStatus = facilitiesStatus };
+		var stations = facilities.Stations(now);
+		return new AdapterSnapshot(simulator, status, state is null ? null! : state with { Radio = radio! })
+		{ Stations = stations, FacilitiesStatus = facilitiesEnabled ? $"{stations.Length} fréquences connues du simulateur" : facilitiesStatus };
 	}
 
 	/// <summary>

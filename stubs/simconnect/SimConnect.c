@@ -90,6 +90,12 @@ static void Clear(void)
 	memset(&connection, 0, sizeof connection);
 }
 
+static Definition *Find(uint32_t id)
+{
+	for (int i = 0; i < connection.definitionCount; i++) if (connection.definitions[i].id == id) return &connection.definitions[i];
+	return NULL;
+}
+
 static int Valid(void *handle) { return connection.open && handle == &connection; }
 
 int SimConnect_Open(void **handle, const char *name, void *window, uint32_t userEvent, void *eventHandle, uint32_t configIndex)
@@ -115,8 +121,7 @@ int SimConnect_AddToDataDefinition(void *handle, uint32_t definition, const char
 {
 	(void)units; (void)epsilon; (void)datum;
 	if (!Valid(handle) || type != 4 /* FLOAT64 */) return E_FAIL;
-	Definition *found = NULL;
-	for (int i = 0; i < connection.definitionCount; i++) if (connection.definitions[i].id == definition) found = &connection.definitions[i];
+	Definition *found = Find(definition);
 	if (!found && connection.definitionCount < MAX_DEFINITIONS) { found = &connection.definitions[connection.definitionCount++]; found->id = definition; }
 	if (!found || found->count >= MAX_VARIABLES) return E_FAIL;
 	snprintf(found->names[found->count++], 64, "%s", name);
@@ -201,10 +206,9 @@ static void Sample(void)
 	for (int r = 0; r < connection.requestCount; r++)
 	{
 		Request *request = &connection.requests[r];
-		Definition *definition = NULL;
+		Definition *definition = Find(request->definition);
 		if (now < request->due) continue;
 		request->due = now + 1;
-		for (int i = 0; i < connection.definitionCount; i++) if (connection.definitions[i].id == request->definition) definition = &connection.definitions[i];
 		if (!definition) continue;
 		if (count < 0) count = Load();
 		unsigned char *packet = Queue(40 + 8 * definition->count, 8);
