@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.Text;
 
 namespace Copilote.Core;
 public static class Navigation {
@@ -15,19 +13,5 @@ public static class Navigation {
     var bearing = Math.Atan2(Math.Sin(dLon) * Math.Cos(f2), Math.Cos(f1) * Math.Sin(f2) - Math.Sin(f1) * Math.Cos(f2) * Math.Cos(dLon));
     // Atan2 returns -180..180; adding 360 then modulo maps due west -90 to 270.
     return (distance, (bearing * 180 / Math.PI + 360) % 360);
-  }
-}
-public static class Words {
-  public static string Normalize(string text) {
-    var result = new StringBuilder();
-    var decomposed = text.ToLowerInvariant().Normalize(NormalizationForm.FormD);
-    foreach (var letter in decomposed) {
-      // Dropping marks after FormD strips accents: "é" splits into "e" plus a combining acute.
-      if (CharUnicodeInfo.GetUnicodeCategory(letter) != UnicodeCategory.NonSpacingMark)
-        result.Append(char.IsLetterOrDigit(letter) ? letter : ' ');
-    }
-    // Split with RemoveEmptyEntries collapses runs of spaces and trims ends; all-punctuation input
-    // yields an empty string.
-    return string.Join(' ', result.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries));
   }
 }

@@ -1,7 +1,5 @@
 using System.Text.Json;
 namespace Copilote.Core;
-public enum FlightPhase { BeforeStart, BeforeTaxi, Taxi, Climb, Cruise, Approach, AfterLanding, Shutdown }
-public interface ISimulatorAdapter : IDisposable { string Id { get; } AdapterSnapshot Poll(DateTimeOffset now); }
 public sealed class Session : IDisposable
 {
     public static readonly ChecklistItem[] Profile = [

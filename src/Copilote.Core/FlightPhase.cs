@@ -1,0 +1,3 @@
+namespace Copilote.Core;
+
+public enum FlightPhase { BeforeStart, BeforeTaxi, Taxi, Climb, Cruise, Approach, AfterLanding, Shutdown }

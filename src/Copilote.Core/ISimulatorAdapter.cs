@@ -1,0 +1,3 @@
+namespace Copilote.Core;
+
+public interface ISimulatorAdapter : IDisposable { string Id { get; } AdapterSnapshot Poll(DateTimeOffset now); }
