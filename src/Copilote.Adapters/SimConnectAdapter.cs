@@ -1,10 +1,9 @@
-namespace Copilote.Adapters;
-
-using global::System.Buffers.Binary;
-using global::System.Reflection;
-using global::System.Runtime.InteropServices;
-using global::System.Text;
+using System.Buffers.Binary;
+using System.Runtime.InteropServices;
+using System.Text;
 using Copilote.Core;
+
+namespace Copilote.Adapters;
 
 /// <summary>
 /// Bridge to the simulator through the native SimConnect library; it holds the session handle, the

@@ -1,8 +1,8 @@
-namespace Copilote.Adapters;
-
-using global::System.Buffers.Binary;
-using global::System.Text;
+using System.Buffers.Binary;
+using System.Text;
 using Copilote.Core;
+
+namespace Copilote.Adapters;
 
 /// Lit la liste des aéroports de MSFS, planifie les requêtes à la base de scènes et extrait les fréquences radio des aéroports proches.
 public sealed class SimConnectFacilities
