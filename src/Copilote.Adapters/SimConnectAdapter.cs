@@ -127,7 +127,7 @@ public sealed class SimConnectAdapter : ISimulatorAdapter, IDisposable
 				if (now >= nextFacilityList) { FacilityCall(Native.RequestFacilitiesList(handle, 0 /*airports*/, 10)); nextFacilityList = now.AddMinutes(10); }
 				if (state is not null && now >= nextFacilityQuery)
 				{
-					foreach (var a in facilities.Schedule(state, now)) FacilityCall(Native.RequestFacilityData(handle, FacilityDefinition, a.Request, a.Ident, a.Region));
+					foreach (var airport in facilities.Schedule(state, now)) FacilityCall(Native.RequestFacilityData(handle, FacilityDefinition, airport.Request, airport.Ident, airport.Region));
 					nextFacilityQuery = now.AddSeconds(2);
 				}
 			}

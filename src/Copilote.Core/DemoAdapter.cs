@@ -19,8 +19,8 @@ public sealed class DemoAdapter : ISimulatorAdapter
         // While disconnected, the state is null, but toggles made through Apply are kept and
         // reappear after reconnecting.
         if (disconnected) return new AdapterSnapshot("DÉMONSTRATION", "Déconnexion simulée", null);
-        const string phase = "DÉMONSTRATION";
-        const string explanation = "Données fictives — aucun simulateur connecté";
+        const string simulator = "DÉMONSTRATION";
+        const string status = "Données fictives — aucun simulateur connecté";
 
         // Copy stamped with the poll time; the stored state keeps DateTimeOffset.MinValue.
         var current = state with { Timestamp = now };
@@ -30,7 +30,7 @@ public sealed class DemoAdapter : ISimulatorAdapter
         // powered only while both battery and avionics are on.
         current = current with { Radio = new AircraftRadio(now, tuned ? 118.005 : 121.5, 121.705, 118.005, 121.5, 1, powered, powered) };
 
-        return new AdapterSnapshot(phase, explanation, current) { Stations = Stations, FacilitiesStatus = "Fréquences de démonstration fictives" };
+        return new AdapterSnapshot(simulator, status, current) { Stations = Stations, FacilitiesStatus = "Fréquences de démonstration fictives" };
     }
 
     public void Apply(string action)

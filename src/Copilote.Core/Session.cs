@@ -125,11 +125,11 @@ public sealed class Session : IDisposable
             // Navigation is computed only for fresh telemetry, which makes the null-forgiving
             // Aircraft access valid here. The waypoint index is kept within the plan's bounds by
             // "point suivant" and reset to 0 by SetPlan.
-            var fresh = Fresh(now); var nav = fresh ? Navigation.To(snapshot.Aircraft!, plan.Waypoints[waypoint]) : ((double Bearing, double Distance)?)null;
+            var fresh = Fresh(now); (double DistanceNm, double CourseDegrees)? nav = fresh ? Navigation.To(snapshot.Aircraft!, plan.Waypoints[waypoint]) : null;
             return new SessionView(snapshot.Simulator, snapshot.Status, fresh, snapshot.Aircraft, PhaseLabel(phase),
                 Profile.Where(i=>i.Phase==phase).Select(i=>new ChecklistView(i.Id,i.Label,i.Callout, fresh && i.Check(snapshot.Aircraft!), completed.Contains(i.Id))).ToArray(),
                 Profile.Count(i=>visited.Contains(i.Phase) && i.Phase!=phase && !completed.Contains(i.Id)), Phrase(), panel, visible, listening, feedback, plan, waypoint,
-                nav?.Bearing, nav?.Distance, journal.Path, journal.Error)
+                nav?.DistanceNm, nav?.CourseDegrees, journal.Path, journal.Error)
             {
                 Radio = RadioRouting.Resolve(snapshot.Aircraft, snapshot.Stations, now),
                 FacilitiesStatus = snapshot.FacilitiesStatus
